@@ -11,9 +11,9 @@ using Microsoft.Win32;
 
 internal class TrayApp : ApplicationContext {
   const string DefaultAppUrl = "https://notes-app.example";
-  const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-  const string RunValue = "ExtendYourBrain";
-  const string SettingsKey = @"Software\BRIROVIO Software\Extend Your Brain";
+  internal const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+  internal const string RunValue = "ExtendYourBrain";
+  internal const string SettingsKey = @"Software\BRIROVIO Software\Extend Your Brain";
   const int HotkeyId = 1;
   const uint MOD_ALT = 0x0001, MOD_CONTROL = 0x0002, MOD_SHIFT = 0x0004, MOD_NOREPEAT = 0x4000;
   const uint VK_B = 0x42;
@@ -336,7 +336,7 @@ internal class TrayApp : ApplicationContext {
 
   void ShowHelp() {
     string keys = hotkeyLabel != null ? L.T(" Of druk op ", " Or press ") + hotkeyLabel + "." : "";
-    MessageBox.Show(L.T("1. Selecteer een woord of naam in een willekeurig programma, bijvoorbeeld een PDF in Acrobat of een document in Word.\n2. Houd Ctrl ingedrukt en klik met rechts op je selectie. Klik op het knopje \"+ Toevoegen\" dat bij je muis verschijnt." + keys + "\n3. Er opent een klein venster met je selectie als titel. Kies het type en de categorie en druk op Enter.\n\nJe moet in je browser ingelogd zijn op notes-app.example.\nGewoon selecteren (om te kopiÃ«ren of te verwijderen) doet niets; het knopje komt alleen na Ctrl + rechtermuisklik.",
+    MessageBox.Show(L.T("1. Selecteer een woord of naam in een willekeurig programma, bijvoorbeeld een PDF in Acrobat of een document in Word.\n2. Houd Ctrl ingedrukt en klik met rechts op je selectie. Klik op het knopje \"+ Toevoegen\" dat bij je muis verschijnt." + keys + "\n3. Er opent een klein venster met je selectie als titel. Kies het type en de categorie en druk op Enter.\n\nJe moet in je browser ingelogd zijn op notes-app.example.\nGewoon selecteren (om te kopiëren of te verwijderen) doet niets; het knopje komt alleen na Ctrl + rechtermuisklik.",
                         "1. Select a word or name in any program, for example a PDF in Acrobat or a document in Word.\n2. Hold Ctrl and right-click your selection. Click the \"+ Add\" button that appears at your mouse." + keys + "\n3. A small window opens with your selection as the title. Choose the type and category and press Enter.\n\nYou need to be signed in to notes-app.example in your browser.\nJust selecting (to copy or delete) does nothing; the button only appears after Ctrl + right-click."),
       "Extend Your Brain", MessageBoxButtons.OK, MessageBoxIcon.Information);
   }
