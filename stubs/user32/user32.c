@@ -1,6 +1,7 @@
 /* Stand-in for Windows' user32.dll on X: the functions the program's Native class imports, done
    through the X server on $DISPLAY so that the program runs on this machine. Not part of the
    program itself; Mono loads it as libuser32.so for [DllImport("user32.dll")]. */
+#define _GNU_SOURCE
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/keysym.h>
@@ -8,6 +9,7 @@
 #include <X11/extensions/Xfixes.h>
 #include <X11/extensions/XInput2.h>
 #include <pthread.h>
+#include <poll.h>
 
 typedef struct { int x, y; unsigned data, flags, time; unsigned long extra; } MSLLHOOKSTRUCT;
 typedef struct { int left, top, right, bottom; } RECT;
@@ -23,6 +25,9 @@ static HOOKPROC hook;
 static XErrorHandler older;
 static struct { Window hwnd; int id, code; unsigned mask; } hotkeys[16];
 static pthread_once_t once = PTHREAD_ONCE_INIT;
+/* One thread at a time talks to the X server: with Xlib's own locking alone, replies and errors
+   went to the wrong thread. */
+static pthread_mutex_t lock = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
 
 static KeySym sym(unsigned vk) {
   switch (vk) {
@@ -62,31 +67,51 @@ static void hotkey(XKeyEvent *k) {
     }
 }
 
+static struct { HOOKPROC proc; unsigned msg; MSLLHOOKSTRUCT info; } event;
+
+/* The hook is called on a thread that ends after the call, so the runtime it enters never waits for
+   it when the program exits. */
+static void *call(void *arg) { event.proc(0, event.msg, (long)&event.info); return arg; }
+
 static void button(int type, int detail) {
   static const unsigned msgs[] = { 0x201, 0x207, 0x204 };  /* left, middle, right down; up is +1 */
-  MSLLHOOKSTRUCT info = { 0 };
   Window r, c;
   int wx, wy;
   unsigned m;
-  if (!hook || detail < 1 || detail > 3) return;
-  XQueryPointer(dpy, root, &r, &c, &info.x, &info.y, &wx, &wy, &m);
-  hook(0, msgs[detail - 1] + (type == XI_RawButtonRelease), (long)&info);
+  pthread_t t;
+  if (!(event.proc = hook) || detail < 1 || detail > 3) return;
+  XQueryPointer(dpy, root, &r, &c, &event.info.x, &event.info.y, &wx, &wy, &m);
+  event.msg = msgs[detail - 1] + (type == XI_RawButtonRelease);
+  pthread_mutex_unlock(&lock);                          /* the hook calls back into this file */
+  pthread_create(&t, NULL, call, NULL);
+  pthread_join(t, NULL);
+  pthread_mutex_lock(&lock);
+}
+
+static void handle(XEvent *e) {
+  if (e->type == fixes + XFixesSelectionNotify) seq++;
+  else if (e->type == KeyPress) hotkey(&e->xkey);
+  else if (e->type == GenericEvent && e->xcookie.extension == xi && XGetEventData(dpy, &e->xcookie)) {
+    int type = e->xcookie.evtype, detail = ((XIRawEvent *)e->xcookie.data)->detail;
+    XFreeEventData(dpy, &e->xcookie);
+    if (type == XI_RawKeyPress || type == XI_RawKeyRelease) {
+      if (type == XI_RawKeyPress) keys[detail / 8] |= 1 << detail % 8;
+      else keys[detail / 8] &= ~(1 << detail % 8);
+    } else button(type, detail);
+  }
 }
 
 static void *loop(void *arg) {
+  struct pollfd fd = { ConnectionNumber(dpy), POLLIN, 0 };
+  XEvent e;
   for (;;) {
-    XEvent e;
-    XNextEvent(dpy, &e);
-    if (e.type == fixes + XFixesSelectionNotify) seq++;
-    else if (e.type == KeyPress) hotkey(&e.xkey);
-    else if (e.type == GenericEvent && e.xcookie.extension == xi && XGetEventData(dpy, &e.xcookie)) {
-      int type = e.xcookie.evtype, detail = ((XIRawEvent *)e.xcookie.data)->detail;
-      XFreeEventData(dpy, &e.xcookie);
-      if (type == XI_RawKeyPress || type == XI_RawKeyRelease) {
-        if (type == XI_RawKeyPress) keys[detail / 8] |= 1 << detail % 8;
-        else keys[detail / 8] &= ~(1 << detail % 8);
-      } else button(type, detail);
+    poll(&fd, 1, 20);                                   /* wakes now and then for events another call read */
+    pthread_mutex_lock(&lock);
+    while (XPending(dpy)) {
+      XNextEvent(dpy, &e);
+      handle(&e);
     }
+    pthread_mutex_unlock(&lock);
   }
   return arg;
 }
@@ -114,7 +139,9 @@ static void init(void) {
   pthread_create(&t, NULL, loop, NULL);
 }
 
-#define START pthread_once(&once, init)
+static void unlock(int *locked) { pthread_mutex_unlock(&lock); }
+
+#define START pthread_once(&once, init); pthread_mutex_lock(&lock); int locked __attribute__((cleanup(unlock))) = 1
 
 int RegisterHotKey(Window hwnd, int id, unsigned mods, unsigned vk) {
   START;
