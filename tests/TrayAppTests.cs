@@ -153,10 +153,11 @@ public class TrayAppTests : IDisposable {
   [Fact]
   public void StartWithWindowsTogglesTheRunValue() {
     Start();
+    bool on = RunValue() != null;
     Click("Start with Windows");
-    Assert.True(Until(() => RunValue() == null));
+    Assert.True(Until(() => (RunValue() != null) != on));
     Click("Start with Windows");
-    Assert.NotNull(Until(RunValue));
+    Assert.True(Until(() => (RunValue() != null) == on));
   }
 
   [Fact]
