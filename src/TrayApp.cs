@@ -200,13 +200,13 @@ internal class TrayApp : ApplicationContext {
 
   static string CopySelection() {
     string original = null;
-    bool originalWasText = false;
+    bool originalWasNonText = false;
     try {
       if (Clipboard.ContainsText())
         original = Clipboard.GetText();
       else {
         IDataObject obj = Clipboard.GetDataObject();
-        originalWasText = obj != null && obj.GetFormats().Length > 0;
+        originalWasNonText = obj != null && obj.GetFormats().Length > 0;
       }
     } catch (ExternalException) { }
     // The sequence number changes on every clipboard write, so comparing it shows whether the copy
@@ -243,7 +243,7 @@ internal class TrayApp : ApplicationContext {
     if (String.IsNullOrWhiteSpace(text)) text = ReadSelectionViaAutomation() ?? "";
     // Puts back the text that was on the clipboard before the copy, using the same five-try rule;
     // non-text contents are not restored.
-    if (original != null && !originalWasText) {
+    if (original != null && !originalWasNonText) {
       for (int tries = 0; tries < 5; tries++) {
         try { Clipboard.SetText(original); }
         catch (ExternalException) { Thread.Sleep(50); continue; }
