@@ -214,7 +214,7 @@ internal class TrayApp : ApplicationContext {
     uint seq0 = Native.GetClipboardSequenceNumber();
     bool changed = false;
     // Eerst Ctrl+C; levert dat niets op, dan Ctrl+Insert.
-    foreach (byte key in new[] { (byte)0x43, (byte)0x2D }) {
+    foreach (byte key in new byte[] { 0x43, 0x2D }) {
       // Insert is sent with the extended-key flag so it is not read as numeric keypad 0.
       PressCtrlWith(key, extended: key == 0x2D);
       var until = DateTime.Now.AddMilliseconds(key == 0x43 ? 900 : 700);
