@@ -37,10 +37,9 @@ internal class TrayApp : ApplicationContext {
     hotkey.Pressed += delegate { Log("Sneltoets in " + ForegroundName()); AddCurrentSelection(); };
     Log("Gestart: versie " + Application.ProductVersion + " vanuit " + Application.ExecutablePath);
 
-    uint mods = MOD_ALT | MOD_SHIFT | MOD_NOREPEAT;
     // Alt+Shift+B is tried first and Ctrl+Alt+B when it is taken; if both fail hotkeyLabel stays
     // null and help leaves out the hotkey sentence.
-    if (Native.RegisterHotKey(hotkey.Handle, HotkeyId, mods, VK_B)) hotkeyLabel = "Alt+Shift+B";
+    if (Native.RegisterHotKey(hotkey.Handle, HotkeyId, MOD_ALT | MOD_SHIFT | MOD_NOREPEAT, VK_B)) hotkeyLabel = "Alt+Shift+B";
     else if (Native.RegisterHotKey(hotkey.Handle, HotkeyId, MOD_CONTROL | MOD_ALT | MOD_NOREPEAT, VK_B)) hotkeyLabel = "Ctrl+Alt+B";
 
     button = new SelectionButton(icon);
